@@ -347,20 +347,20 @@ namespace SolreNia
         //Enumerate serial port names
         public string[] GetSerialPortList()
 		{
-			int ports = 0;
-			string[] ports2 = new string[0];
+			int portCount = 0;
+			string[] portNames = new string[0];
 			ManagementObjectSearcher searcher = new ManagementObjectSearcher("Select * from Win32_PnPEntity");
 
-			var b = searcher.Get();
-			Array.Resize(ref ports2, b.Count);
+			var entities = searcher.Get();
+			Array.Resize(ref portNames, entities.Count);
 			
-			ports = 0;
-			foreach (ManagementObject queryObj in b)
+			portCount = 0;
+			foreach (ManagementObject queryObj in entities)
 			{
 				try
 				{
-					var c = queryObj["Name"];
-					if (c != null)
+					var name = queryObj["Name"];
+					if (name != null)
 					{
 						string s = queryObj["Name"].ToString();
 						int i;
@@ -370,10 +370,10 @@ namespace SolreNia
 							//get port name
 							i = s.LastIndexOf("COM");
 							var p = s.Substring(i);
-							int pl1 = s.LastIndexOfAny(new char[] {'0','1','2','3','4','5','6','7','8','9'});
-							if (pl1 > i && (pl1-i <= 5))
+							int lastDigit = s.LastIndexOfAny(new char[] {'0','1','2','3','4','5','6','7','8','9'});
+							if (lastDigit > i && (lastDigit-i <= 5))
 							{
-								ports2[ports++] = queryObj["Name"].ToString();
+								portNames[portCount++] = queryObj["Name"].ToString();
 							}
 						}
 					}
@@ -384,11 +384,11 @@ namespace SolreNia
 			}
 
 			//trim array
-			Array.Resize(ref ports2, ports);
+			Array.Resize(ref portNames, portCount);
 
-			CustomSerialPortSort mc = new CustomSerialPortSort();
-			Array.Sort(ports2, mc);
-			return ports2;
+			CustomSerialPortSort sorter = new CustomSerialPortSort();
+			Array.Sort(portNames, sorter);
+			return portNames;
 		}
 
 		//tries to get the port from the friendly name
