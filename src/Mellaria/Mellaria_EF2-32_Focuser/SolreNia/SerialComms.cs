@@ -354,7 +354,6 @@ namespace SolreNia
 			var entities = searcher.Get();
 			Array.Resize(ref portNames, entities.Count);
 			
-			portCount = 0;
 			foreach (ManagementObject queryObj in entities)
 			{
 				try
@@ -362,18 +361,17 @@ namespace SolreNia
 					var name = queryObj["Name"];
 					if (name != null)
 					{
-						string s = queryObj["Name"].ToString();
+						string s = name.ToString();
 						int i;
 
 						if (s.Contains("COM"))
 						{
 							//get port name
 							i = s.LastIndexOf("COM");
-							var p = s.Substring(i);
 							int lastDigit = s.LastIndexOfAny(new char[] {'0','1','2','3','4','5','6','7','8','9'});
 							if (lastDigit > i && (lastDigit-i <= 5))
 							{
-								portNames[portCount++] = queryObj["Name"].ToString();
+								portNames[portCount++] = s;
 							}
 						}
 					}
