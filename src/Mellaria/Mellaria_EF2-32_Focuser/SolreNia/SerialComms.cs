@@ -398,13 +398,13 @@ namespace SolreNia
 				{
 					//get port name
 					int i = pname.LastIndexOf("COM");
-					int i2 = pname.Substring(i).IndexOf(")");
-					if (i2 == -1) //report is not decorated at all!
+					int end = pname.Substring(i).IndexOf(")");
+					if (end == -1) //report is not decorated at all!
 					{
-						i2 = pname.Substring(i).LastIndexOfAny(new char[] {'0','1','2','3','4','5','6','7','8','9'});
-						return pname.Substring(i, i2+1);
+						end = pname.Substring(i).LastIndexOfAny(new char[] {'0','1','2','3','4','5','6','7','8','9'});
+						return pname.Substring(i, end+1);
 					}
-					return pname.Substring(i, i2);
+					return pname.Substring(i, end);
 				}
 				else
 					return pname;
